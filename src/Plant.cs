@@ -570,6 +570,19 @@ public partial class Plant:MonoBehaviour {
 
 
   static System.Globalization.CultureInfo invC = System.Globalization.CultureInfo.InvariantCulture;
+  private bool ReadT(XmlNode node,ref Vector3 t,ref Vector3 rpy){
+    if(node==null){ return false; }
+    string[] strs = node.InnerXml.Split(' ');
+    if(strs.Length!=6){ return false; }
+    float[] v = new float[6];
+    for(int i=0;i<6;i++){
+      if(!float.TryParse(strs[i],NumberStyles.Float,invC,out v[i])){ return false; }
+    }
+    t = new Vector3(v[0],v[1],v[2]);
+    rpy = new Vector3(v[3],v[4],v[5]);
+    return true;
+  }
+
   private bool ReadShapeXml(XmlNode shape,GameObject link){
     Vector3 t = new Vector3(0,0,0);
     Vector3 rpy = new Vector3(0,0,0);
