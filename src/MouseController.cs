@@ -24,7 +24,8 @@ public class MouseController : MonoBehaviour {
 
 	// Let us make a simple material that we can draw shapes with
 	static Material lineMaterial;
-	Transform mCameraStartT;
+	// Camera pose at the press (or at this touch frame), not a reference to the live transform.
+	Matrix4x4 mCameraStartT;
 	int mDoubleTouchDist = 0;
 
 	public static Quaternion QuaternionFromMatrix(Matrix4x4 m) {
@@ -126,7 +127,7 @@ public class MouseController : MonoBehaviour {
 
 			//save starting position and deltaPosition;
 			mStartMousePos = new Vector2(x, y);
-			mCameraStartT = Camera.main.transform;
+			mCameraStartT = Camera.main.transform.localToWorldMatrix;
 
 			//rotation
 			CameraRot1(x + t.deltaPosition.x * s * m, y + t.deltaPosition.y * s * m);
@@ -222,7 +223,7 @@ public class MouseController : MonoBehaviour {
 						mRotCenter = mPan;
 					}
 					mStartMousePos = new Vector2(x, y);
-					mCameraStartT = Camera.main.transform;
+					mCameraStartT = Camera.main.transform.localToWorldMatrix;
 				}
 			}
 			else if (Input.GetMouseButtonUp(0)) {
@@ -283,8 +284,8 @@ public class MouseController : MonoBehaviour {
 		Vector3 v1 = ConvertXY(mStartMousePos.x, mStartMousePos.y);
 		Vector3 v2 = ConvertXY(x, y);
 
-		v1 = mCameraStartT.TransformPoint(v1);
-		v2 = mCameraStartT.TransformPoint(v2);
+		v1 = mCameraStartT.MultiplyPoint3x4(v1);
+		v2 = mCameraStartT.MultiplyPoint3x4(v2);
 
 		float den = v1.magnitude * v2.magnitude;
 		if (den > 0) {
@@ -296,10 +297,10 @@ public class MouseController : MonoBehaviour {
 				Quaternion qua = Quaternion.AngleAxis(dist * Mathf.Rad2Deg, normal / normal.magnitude);
 				Vector3 dv = mRotCenter;
 
-				// Restoring the start pose first makes the rotation absolute to the drag start
-				// rather than added every frame.
-				Camera.main.transform.position = mCameraStartT.position;
-				Camera.main.transform.rotation = mCameraStartT.rotation;
+				// Restoring the pose saved at the press first makes the rotation absolute to the
+				// drag start rather than added every frame.
+				Camera.main.transform.position = mCameraStartT.GetColumn(3);
+				Camera.main.transform.rotation = QuaternionFromMatrix(mCameraStartT);
 				Camera.main.transform.RotateAround(dv, normal / normal.magnitude, -dist * Mathf.Rad2Deg);
 			}
 		}

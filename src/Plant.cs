@@ -148,6 +148,7 @@ public partial class Plant:MonoBehaviour {
     GameObject obj = new GameObject("obj1");
     obj.name=objname;
     SubShape subshape = obj.AddComponent<SubShape>();
+    subshape.mInitialized = true;
     PrepareShapeObject(ref obj,diffuse_color,transparency);
     obj.transform.parent  = parent.transform;
     Mesh mesh= CreateMesh(ref m);
@@ -550,6 +551,7 @@ public partial class Plant:MonoBehaviour {
     GameObject shape = new GameObject("Shape");
     shape.name=name;
     Shape shape_c = shape.AddComponent<Shape>();
+    shape_c.mParentNode = (KineNode)parent.GetComponent("KineNode");
     if(mbReadShapes){
     string ext=path;
     ext = ext.ToLower();
@@ -796,6 +798,7 @@ public partial class Plant:MonoBehaviour {
       ||  lnode.Name == "TOOL_FRAME") {
         if(!ReadLinkXml(lnode,newlink)){return false; }
       } else if (lnode.Name == "ASSEMBLY") {
+        mNodeName = string.Empty;
         if(!ReadAssemblyXml(lnode,newlink)){ return false; }
       }
     }
@@ -2135,16 +2138,16 @@ String.Format("{0:00}:{1:00}:{2:00}", hours, minutes, seconds);
           if(c1!=null) {
             LogMsg("trovato "+c1.name,"");
             Shape c1shape = (Shape)c1.GetComponent("Shape");
-            c1shape.SetBlink(true);
             c1shape.mBlinkColor1 = Color.cyan;
             c1shape.mBlinkColor2 = Color.red;
+            c1shape.SetBlink(true);
           }
           if(c2!=null) {
             LogMsg(c2.name,"");
             Shape c2shape = (Shape)c2.GetComponent("Shape");
-            c2shape.SetBlink(true);
             c2shape.mBlinkColor2 = Color.cyan;
             c2shape.mBlinkColor1 = Color.red;
+            c2shape.SetBlink(true);
           }
         }
       }
@@ -2452,6 +2455,9 @@ private void DeleteSelectedFile(int iFile) {
       string path = Marshal.PtrToStringAuto(BrowseFile());
       if(path.Length>0) {
            OpenProject(path);
+      }else{
+        EnumFiles(mProjectDir);
+        mbBrowseFile = true;
       }
     }
     x+=btnsize;

@@ -36,6 +36,12 @@ public class Shape : MonoBehaviour {
                 mShapeColor = GetComponent<Renderer>().material.color;
             }
         }
+        // The sub-objects of a split mesh blink with this shape's colours.
+        foreach (SubShape sub in GetComponentsInChildren<SubShape>()) {
+            sub.mBlinkColor1 = mBlinkColor1;
+            sub.mBlinkColor2 = mBlinkColor2;
+            sub.SetBlink(b);
+        }
         mbBlink = b;
     }
 
