@@ -101,8 +101,6 @@ namespace UnityEngine {
             }
             return new Coroutine();
         }
-
-        public static void print(object message) { Debug.Log(message); }
     }
 
     // Keeps its pose relative to its parent, so a child follows its parent as in Unity (scale is 1).
@@ -137,7 +135,6 @@ namespace UnityEngine {
 
         public int childCount { get { return children.Count; } }
         public Matrix4x4 localToWorldMatrix { get { return Matrix4x4.TRS(position, rotation, Vector3.one); } }
-        public Vector3 forward { get { return rotation * Vector3.forward; } }
 
         public Vector3 TransformPoint(Vector3 p) { return position + rotation * p; }
 
@@ -183,15 +180,7 @@ namespace UnityEngine {
     public class Renderer : Component {
         public Material material;
         public bool enabled = true;
-        public Bounds bounds {
-            get {
-                Mesh mesh = GetComponent<MeshFilter>() == null ? null : GetComponent<MeshFilter>().mesh;
-                if (mesh == null || mesh.vertices == null || mesh.vertices.Length == 0) return new Bounds(transform.position, Vector3.zero);
-                Bounds b = new Bounds(transform.TransformPoint(mesh.vertices[0]), Vector3.zero);
-                foreach (Vector3 v in mesh.vertices) b.Encapsulate(new Bounds(transform.TransformPoint(v), Vector3.zero));
-                return b;
-            }
-        }
+        public Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
     }
 
     public class MeshRenderer : Renderer { }

@@ -12,6 +12,7 @@ public class Sim {
         + "<DHCONV_FACTOR>1</DHCONV_FACTOR><DHCONV_OFFSET>0</DHCONV_OFFSET></REVOLUTE_LINK>"
         + Link("FIXED_LINK", "T1", "B", "0 0 50 0 0 0", "X");
     public string MachineAssembly = "";
+    public string MachineT = "0 0 0 0 0 0";
     public List<(string parent, byte[] blob)> Shapes = new() { ("MAC.X", Shape("u1", "slide", 1)), ("MAC.A", Shape("u2", "arm", 1)) };
     public int Controllers = 1;
     public string[] Axes = { "X", "A" };
@@ -56,7 +57,7 @@ public class Sim {
         var b = new Bin();
         b.Int(Version);
         foreach (string h in new[] { "evdf", "test", "2026-01-01", "1" }) b.Str(h);
-        b.Str($"<PLANT><MACHINETOOL NAME=\"MAC\"><T>0 0 0 0 0 0</T>{Links}<ASSEMBLY>{MachineAssembly}</ASSEMBLY></MACHINETOOL></PLANT>");
+        b.Str($"<PLANT><MACHINETOOL NAME=\"MAC\"><T>{MachineT}</T>{Links}<ASSEMBLY>{MachineAssembly}</ASSEMBLY></MACHINETOOL></PLANT>");
         b.Int(Shapes.Count);
         foreach (var (parent, blob) in Shapes) { b.Str(parent); b.Int(0); b.Bytes(blob); }
         b.Int(Controllers);
