@@ -54,7 +54,6 @@ namespace UnityEngine {
         public static void Mouse(float x, float y) { Input.mousePosition = new Vector3(x, Screen.height - y, 0); }
 
         public static void Button(int button, bool pressed) {
-            Input.held[button] = pressed;
             (pressed ? Input.down : Input.up)[button] = true;
             if (!pressed && button == 0) Click = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
         }

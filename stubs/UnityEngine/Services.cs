@@ -72,7 +72,7 @@ namespace UnityEngine {
     }
 
     public static class Input {
-        internal static readonly bool[] held = new bool[3], down = new bool[3], up = new bool[3];
+        internal static readonly bool[] down = new bool[3], up = new bool[3];
         internal static float wheel;
         internal static readonly HashSet<string> keys = new HashSet<string>();
         internal static Touch[] touches = new Touch[0];
