@@ -249,10 +249,10 @@ public class MouseController : MonoBehaviour {
 				float x = Input.mousePosition.x;
 				float y = Input.mousePosition.y;
 
-				// On release the whole drag is added to mPan with factor 10 so the next orbit
+				// On release the whole drag is added to mPan at the drag's scale so the next orbit
 				// centres on the panned point.
 				Vector3 temp = new Vector3(-x + mStartMousePos.x, -y + mStartMousePos.y, 0);
-				Vector3 tmV3 = Camera.main.transform.TransformPoint(temp * 10);
+				Vector3 tmV3 = Camera.main.transform.TransformPoint(temp * 2 * Camera.main.fieldOfView);
 				temp = tmV3 - Camera.main.transform.position;
 				mPan = mPan + temp;
 				Debug.Log("up");

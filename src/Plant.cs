@@ -69,8 +69,10 @@ public partial class Plant:MonoBehaviour {
     return files.Length;
   }
 
+  private Texture2D     mQuadTexture;
   private void DrawQuad(Rect position, Color color) {
-              Texture2D texture = new Texture2D(1, 1);
+              if (mQuadTexture == null) { mQuadTexture = new Texture2D(1, 1); }
+              Texture2D texture = mQuadTexture;
               texture.SetPixel(0,0,color);
               texture.Apply();
               GUI.skin.box.normal.background = texture;
@@ -534,6 +536,7 @@ public partial class Plant:MonoBehaviour {
     LogMsg("read stl "+path,"");
     WWW www = new WWW("file://" + path);
     StartCoroutine(WaitForRequest(www));
+    while (!www.isDone) { }
     bytes = www.bytes;
     
     if(!ReadSTLBinary(bytes,obj_root,diffuse_color,transparency)){
@@ -810,13 +813,13 @@ public partial class Plant:MonoBehaviour {
   Texture2D LoadTexture(string name){ return (Texture2D)Resources.Load(name,typeof(Texture2D));}
 
   private void PlayStep() {
-    int pos = mPosIndex;
+    int pos = Math.Max(mPosIndex,0);
     int nitems = mSimTime.Length;
     int[] lines = new int[mControllerCount];
     int[] files = new int[mControllerCount];
     for (int c = 0; c < mControllerCount; c++) {
-      lines[c] = mLineIndex[c*nitems+mPosIndex];
-      files[c] = mFileIndex[c*nitems+mPosIndex];
+      lines[c] = mLineIndex[c*nitems+pos];
+      files[c] = mFileIndex[c*nitems+pos];
     }
     while (pos < nitems) {
       pos++;
@@ -838,13 +841,13 @@ public partial class Plant:MonoBehaviour {
   }
 
   private void PlayStepBack() {
-    int pos = mPosIndex;
+    int pos = Math.Max(mPosIndex,0);
     int nitems = mSimTime.Length;
     int[] lines = new int[mControllerCount];
     int[] files = new int[mControllerCount];
     for (int c = 0; c < mControllerCount; c++) {
-      lines[c] = mLineIndex[c*nitems+mPosIndex];
-      files[c] = mFileIndex[c*nitems+mPosIndex];
+      lines[c] = mLineIndex[c*nitems+pos];
+      files[c] = mFileIndex[c*nitems+pos];
     }
     while (pos >= 0) {
       pos--;
@@ -1079,7 +1082,7 @@ public partial class Plant:MonoBehaviour {
   void Start() {
     mPhase = "loading";
     LogMsg("WINDOWS","");
-    mProjectDir = Application.dataPath + "/Simulations";
+    mProjectDir = Application.dataPath + "/Simulations/";
     string[] args = System.Environment.GetCommandLineArgs ();
     Initialize();
     mPhase = "ready";
@@ -1300,6 +1303,7 @@ public partial class Plant:MonoBehaviour {
       } catch (Exception e) {
             LogMsg("WWW Error: " + e.Message,"error");
       }    
+      while (!www.isDone) { }
       byte[] bytes = www.bytes;
 
     int version=0;
@@ -1985,7 +1989,7 @@ String.Format("{0:00}:{1:00}:{2:00}", hours, minutes, seconds);
         s = "CRASH";
       }
 
-      int oldsize=GUI.skin.box.fontSize;
+      int oldsize=GUI.skin.label.fontSize;
       GUI.skin.label.fontSize= 30;
 
       y+=10;
@@ -2041,7 +2045,7 @@ String.Format("{0:00}:{1:00}:{2:00}", hours, minutes, seconds);
   }
 
   private void ShowProductInfo(){
-    int oldsize=GUI.skin.box.fontSize;
+    int oldsize=GUI.skin.label.fontSize;
     GUI.skin.label.fontSize= 30;
 
 
@@ -2066,7 +2070,7 @@ String.Format("{0:00}:{1:00}:{2:00}", hours, minutes, seconds);
 
   private void ShowUpgradeRequired(){
 
-    int oldsize=GUI.skin.box.fontSize;
+    int oldsize=GUI.skin.label.fontSize;
     GUI.skin.label.fontSize= 40;
     
     DrawDarkbackground();
@@ -2227,6 +2231,7 @@ String.Format("{0:00}:{1:00}:{2:00}", hours, minutes, seconds);
        if(DrawFileItem(iFile,false)) {
          mbBrowseFile = false;
          OpenProject(mFileList[iFile]);
+         GUI.EndScrollView();
          return;
        }
      }
@@ -2297,7 +2302,7 @@ private void DeleteSelectedFile(int iFile) {
        int left=btnsize/2;
        int top=btnsize/2;
        DrawDarkbackground();
-       int oldsize=GUI.skin.box.fontSize;
+       int oldsize=GUI.skin.label.fontSize;
        int cw= 20;
        GUI.skin.label.fontSize = cw;
        GUI.skin.horizontalScrollbarThumb.normal.background = mThumbIcon;

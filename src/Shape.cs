@@ -19,8 +19,8 @@ public class Shape : MonoBehaviour {
     }
 
     /// <summary>
-    /// Enabling stores the current material colour so disabling can restore it; calling with true
-    /// twice overwrites that store with whatever blink colour is showing.
+    /// Enabling stores the current material colour so disabling can restore it; the colour is
+    /// stored only on a false-to-true change, so enabling twice keeps it.
     /// </summary>
     public void SetBlink(bool b) {
 
@@ -31,7 +31,7 @@ public class Shape : MonoBehaviour {
             // lost.
             if (b == false && mbBlink == true) {
                 GetComponent<Renderer>().material.color = mShapeColor;
-            } else {
+            } else if (b == true && mbBlink == false) {
                 // Store the color.
                 mShapeColor = GetComponent<Renderer>().material.color;
             }

@@ -22,7 +22,7 @@ public class SubShape : MonoBehaviour
         if (GetComponent<Renderer>() != null) {
             if (b == false && mbBlink == true) {
                 GetComponent<Renderer>().material.color = mShapeColor;
-            } else {
+            } else if (b == true && mbBlink == false) {
                 // Store the color.
                 mShapeColor = GetComponent<Renderer>().material.color;
             }

@@ -2,25 +2,30 @@ namespace ViewerTests;
 
 public class CameraTests {
     static string[] Cameras(string output) => Player.Lines(output, "camera").Select(l => l.Trim()).ToArray();
+    static float[] Numbers(string line) => line.Split('(', ')', ',').Select(s => float.TryParse(s, out float f) ? f : float.NaN).Where(f => !float.IsNaN(f)).ToArray();
 
     [Fact]
     public void MouseZoomsTurnsAndPansOutsideTheButtonsAndPanels() {
         string dir = Player.Folder();
         string file = Player.Write(dir, "a.evdf", new Sim().Bytes());
-        string[] c = Cameras(Player.Run(dir, "frames 1; scene; wheel 1; scene; wheel -1; scene; "
+        string output = Player.Run(dir, "frames 1; scene; wheel 1; scene; wheel -1; scene; "
             + "press 0 500 500; move 600 500; scene; frames 2; scene; release 0 600 500; "
-            + "press 2 500 500; move 520 500; release 2 520 500; scene; "
+            + "press 2 500 500; move 520 500; release 2 520 500; scene; gizmos none; "
             + "press 0 500 100; move 600 100; release 0 600 100; scene; "
-            + "click 600 40; press 0 500 500; move 600 500; release 0 600 500; click 512 730; scene; click 680 40; frames 1; scene", file, file));
+            + "click 600 40; press 0 500 500; move 600 500; release 0 600 500; click 512 730; scene; click 680 40; frames 1; scene", file, file);
+        string[] c = Cameras(output);
         Assert.EndsWith("fov 48", c[1]);
         Assert.EndsWith("fov 57.6", c[2]);
         Assert.NotEqual(c[2], c[3]);
         Assert.Equal(c[3], c[4]);
         Assert.NotEqual(c[4].Split(" rot")[0], c[5].Split(" rot")[0]);
+        // The pan sphere, the next orbit's centre, moved as far as the camera did.
+        float[] before = Numbers(c[4]), after = Numbers(c[5]), pan = Numbers(Player.Lines(output, "sphere")[0]);
+        for (int i = 0; i < 3; i++) Assert.Equal(after[i] - before[i], pan[4 + i], 0.05f);
         Assert.Equal(c[5], c[6]);
         Assert.Equal(c[5], c[7]);
         // After the file opens again, the camera looks at the origin from where it stands.
-        float[] v = c[8].Split('(', ')', ',').Select(s => float.TryParse(s, out float f) ? f : float.NaN).Where(f => !float.IsNaN(f)).ToArray();
+        float[] v = Numbers(c[8]);
         var (px, py, pz, x, y, z, w) = (v[0], v[1], v[2], v[3], v[4], v[5], v[6]);
         var forward = (2 * (x * z + w * y), 2 * (y * z - w * x), 1 - 2 * (x * x + y * y));
         float length = MathF.Sqrt(px * px + py * py + pz * pz);

@@ -53,6 +53,9 @@ public class PlayTests {
     public void StepStopsWhereAChannelsLineChanges() {
         string shown = Run("click 340 40; frames 1; show; click 340 40; frames 1; show; click 260 40; frames 1; show");
         Assert.Equal(new[] { "2", "3", "2" }, Player.Lines(shown, "scrollbar").Select(l => l.Split(' ')[1]));
+        // A step in the frame that loads the file, before the timeline has put the plant at step 0.
+        string file = Open(out string dir);
+        Assert.Contains("scrollbar 2 ", Player.Run(dir, "release 0 340 40; show", file));
     }
 
     [Fact]
