@@ -151,12 +151,10 @@ public class KineNode : MonoBehaviour {
 				mLocalT = mTstart;
 			}
 			else {
-				var zv3 = new Vector3(0, 0, 0);
-				var ov3 = new Vector3(1, 1, 1);
 				// Angle in degrees is mScaleFactor times the distance from mQstart, about mDir,
 				// applied after the start transform.
 				Quaternion qua = Quaternion.AngleAxis(mScaleFactor * (mPos - mQstart), mDir);
-				mLocalT = mTstart * Matrix4x4.TRS(zv3, qua, ov3);
+				mLocalT = mTstart * Matrix4x4.TRS(Vector3.zero, qua, Vector3.one);
 			}
 		}
 		else {
