@@ -152,14 +152,12 @@ public class MouseController : MonoBehaviour {
 			Vector3 v2p = new Vector3(-t2.deltaPosition.x, -t2.deltaPosition.y, 0.0f);
 			Vector3 v1p = new Vector3(-t1.deltaPosition.x, -t1.deltaPosition.y, 0.0f);
 
-			float dotscalar = Vector3.Dot(v2p, v1p);
 			{
 				if (t1.phase == TouchPhase.Moved && t2.phase == TouchPhase.Moved) {
 					int currentdist = (int)(t1.position - t2.position).magnitude;
 					if (Mathf.Abs(currentdist - mDoubleTouchDist) < 1)
 						return;
 
-					float mPinchWeight = 2f;
 					//패치 : 2015-02-18 두개의 손가락방향이 반대인경우만 zoom, 같은 경우( 한류 tag 놀이)에는 pan을 수행
 					float l1l2dotscalar = Vector3.Dot(v2p, v1p);
 
@@ -189,18 +187,16 @@ public class MouseController : MonoBehaviour {
 						Vector2 tpold = (t2.position - t2.deltaPosition) - (t1.position - t1.deltaPosition);
 						float difcurdist = (tp.magnitude - tpold.magnitude);
 
-						float mSpan = 2.2f;
-						float pDistance = (Camera.main.transform.position - mPan).magnitude;
 						float zoomparam = 0.15f;
-						mSpan = Camera.main.fieldOfView * zoomparam;
+						float span = Camera.main.fieldOfView * zoomparam;
 						if (difcurdist < 0) {
-							Camera.main.fieldOfView += mSpan;
+							Camera.main.fieldOfView += span;
 							if (Camera.main.orthographicSize <= 20)
 								Camera.main.orthographicSize += 0.5f;
 							Camera.main.fieldOfView = Mathf.Clamp(Camera.main.fieldOfView, 0.1f, 179.9f);
 						}
 						else {
-							Camera.main.fieldOfView -= mSpan;
+							Camera.main.fieldOfView -= span;
 							if (Camera.main.orthographicSize >= 1)
 								Camera.main.orthographicSize -= 0.5f;
 							Camera.main.orthographicSize = Mathf.Max(Camera.main.orthographicSize, 0.1f);
@@ -251,10 +247,10 @@ public class MouseController : MonoBehaviour {
 
 				// On release the whole drag is added to mPan at the drag's scale so the next orbit
 				// centres on the panned point.
-				Vector3 temp = new Vector3(-x + mStartMousePos.x, -y + mStartMousePos.y, 0);
-				Vector3 tmV3 = Camera.main.transform.TransformPoint(temp * 2 * Camera.main.fieldOfView);
-				temp = tmV3 - Camera.main.transform.position;
-				mPan = mPan + temp;
+				Vector3 movedir = new Vector3(-x + mStartMousePos.x, -y + mStartMousePos.y, 0);
+				Vector3 moved = Camera.main.transform.TransformPoint(movedir * 2 * Camera.main.fieldOfView);
+				movedir = moved - Camera.main.transform.position;
+				mPan = mPan + movedir;
 				Debug.Log("up");
 				mRotCenter = mPan;
 			}
@@ -262,13 +258,13 @@ public class MouseController : MonoBehaviour {
 				float x = Input.mousePosition.x;
 				float y = Input.mousePosition.y;
 
-				Vector3 temp = new Vector3(-x + mStartMousePos.x, -y + mStartMousePos.y, 0);
+				Vector3 movedir = new Vector3(-x + mStartMousePos.x, -y + mStartMousePos.y, 0);
 				// While dragging, the camera is placed relative to where it was at press time, so
 				// motion does not build up frame to frame.
-				Vector3 tmV3 = Camera.main.transform.TransformPoint(temp * 2 * Camera.main.fieldOfView);
-				temp = tmV3 - Camera.main.transform.position;
-				Debug.Log("dpan" + temp.ToString());
-				Camera.main.transform.position = mStartCameraPos + temp;
+				Vector3 moved = Camera.main.transform.TransformPoint(movedir * 2 * Camera.main.fieldOfView);
+				movedir = moved - Camera.main.transform.position;
+				Debug.Log("dpan" + movedir.ToString());
+				Camera.main.transform.position = mStartCameraPos + movedir;
 			}
 		}
 	}
@@ -294,14 +290,11 @@ public class MouseController : MonoBehaviour {
 
 			Vector3 normal = Vector3.Cross(v1, v2);
 			if (normal.magnitude > 0 && Mathf.Abs(dist) > 0) {
-				Quaternion qua = Quaternion.AngleAxis(dist * Mathf.Rad2Deg, normal / normal.magnitude);
-				Vector3 dv = mRotCenter;
-
 				// Restoring the pose saved at the press first makes the rotation absolute to the
 				// drag start rather than added every frame.
 				Camera.main.transform.position = mCameraStartT.GetColumn(3);
 				Camera.main.transform.rotation = QuaternionFromMatrix(mCameraStartT);
-				Camera.main.transform.RotateAround(dv, normal / normal.magnitude, -dist * Mathf.Rad2Deg);
+				Camera.main.transform.RotateAround(mRotCenter, normal / normal.magnitude, -dist * Mathf.Rad2Deg);
 			}
 		}
 	}
