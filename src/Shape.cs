@@ -94,7 +94,6 @@ public class Shape : MonoBehaviour {
     }
     void OnDrawGizmosSelected() {
         if (mParentNode == null) return;
-        Vector3 p = transform.position;
         // Axis ends 1000 units out along each local axis, transformed into world space.
         Vector3 v0 = new Vector3(1000, 0, 0);
         Vector3 v1 = new Vector3(0, 1000, 0);
