@@ -118,7 +118,7 @@ public partial class Plant:MonoBehaviour {
   }
 
   private static bool CountFits(byte[] bytes,int counter,int count,long itemBytes) {
-    return count >= 0 && (long)count * itemBytes <= (long)bytes.Length - counter;
+    return count >= 0 && count * itemBytes <= (long)bytes.Length - counter;
   }
 
   bool ReadFloat(ref byte[] bytes,ref int counter,ref float result) {
@@ -908,7 +908,7 @@ public partial class Plant:MonoBehaviour {
   }
 
   private GameObject FindShapeByUid(string uid) {
-    object[] allobjects = (object[])GameObject.FindObjectsOfType(typeof(GameObject));
+    object[] allobjects = GameObject.FindObjectsOfType(typeof(GameObject));
     foreach(GameObject obj in allobjects) {
       Shape shape = (Shape)obj.GetComponent("Shape");
       if(shape!=null && shape.mUid==uid) {
@@ -919,7 +919,7 @@ public partial class Plant:MonoBehaviour {
   }
 
   private GameObject FindByAbsName(string absname) {
-    object[] allobjects = (object[])GameObject.FindObjectsOfType(typeof(GameObject));
+    object[] allobjects = GameObject.FindObjectsOfType(typeof(GameObject));
     foreach(GameObject obj in allobjects) {
       KineNode kinenode = (KineNode)obj.GetComponent("KineNode");
       Shape shape = (Shape)obj.GetComponent("Shape");
@@ -1281,14 +1281,14 @@ public partial class Plant:MonoBehaviour {
     
     if (Mathf.Abs (T [0, 0]) < 0.000001f && Mathf.Abs (T [1, 0]) < 0.000001f) {
       eul [0] = 0;
-      eul [1] = (float)(Mathf.Atan2 (-T [2, 0], T [0, 0]));
-      eul [2] = (float)(Mathf.Atan2 (-T [1, 2], T [1, 1]));
+      eul [1] = Mathf.Atan2 (-T [2, 0], T [0, 0]);
+      eul [2] = Mathf.Atan2 (-T [1, 2], T [1, 1]);
     }else{
-      eul [0] = (float)(Mathf.Atan2( T [1, 0], T [0, 0]));
+      eul [0] = Mathf.Atan2( T [1, 0], T [0, 0]);
       float sh = Mathf.Sin (eul [0]);
       float ch = Mathf.Cos (eul [0]);
-      eul [1] =(float)(Mathf.Atan2 (-T [2, 0], ch * T [0, 0] + sh * T [1, 0]));
-      eul [2] = (float)(Mathf.Atan2 (sh * T [0, 2] - ch * T [1, 2],ch * T [1, 1] - sh * T [0, 1]));
+      eul [1] = Mathf.Atan2 (-T [2, 0], ch * T [0, 0] + sh * T [1, 0]);
+      eul [2] = Mathf.Atan2 (sh * T [0, 2] - ch * T [1, 2],ch * T [1, 1] - sh * T [0, 1]);
     }
     return eul;
   }
@@ -1954,10 +1954,10 @@ public partial class Plant:MonoBehaviour {
       return 0;
     } 
     if(mPosIndex >= 0 && mPosIndex < mSimTime.Length) {
-      int mx = (int)5;
-      int x = (int)mx;
-      int text_height = (int)24;
-      int cy = (int)(text_height+text_height/2);
+      int mx = 5;
+      int x = mx;
+      int text_height = 24;
+      int cy = text_height+text_height/2;
       int seconds=(int)mSimTime[mPosIndex]%60;
       int minutes = (int)mSimTime[mPosIndex]/60%60;
       int hours = (int)mSimTime[mPosIndex]/3600;
@@ -2094,7 +2094,7 @@ String.Format("{0:00}:{1:00}:{2:00}", hours, minutes, seconds);
   private List<GameObject>  FindShapesWithParentNode(string obj_node_name){
      List<GameObject> objs = new List<GameObject>();
      GameObject obj_node_ptr = FindLink(obj_node_name);
-     object[] allobjects = (object[])GameObject.FindObjectsOfType(typeof(GameObject));
+     object[] allobjects = GameObject.FindObjectsOfType(typeof(GameObject));
      foreach(GameObject obj in allobjects) {
         Shape  shape = (Shape)obj.GetComponent("Shape");
         if(shape!=null) {
@@ -2110,7 +2110,7 @@ String.Format("{0:00}:{1:00}:{2:00}", hours, minutes, seconds);
   }
 
   private void RemoveBlinkFromAllObjects(){
-     object[] allobjects = (object[])GameObject.FindObjectsOfType(typeof(GameObject));
+     object[] allobjects = GameObject.FindObjectsOfType(typeof(GameObject));
      foreach(GameObject obj in allobjects) {
         Shape  shape = (Shape)obj.GetComponent("Shape");
         if(shape!=null) {
@@ -2314,19 +2314,19 @@ private void DeleteSelectedFile(int iFile) {
        GUI.Label(new Rect(left,top,Screen.width-btnsize,cw+10),"Sensitiveness");
        top+=cw+10;
        GUI.Box(new Rect(left,top,btnsize,btnsize),mSensitivityIcon,string.Empty);
-       mSettings.mSensitivity = (int)GUI.HorizontalScrollbar(new Rect(left+btnsize,top+btnsize/4,Screen.width/4,btnsize/2), (float)mSettings.mSensitivity, 0, 1, 8);
+       mSettings.mSensitivity = (int)GUI.HorizontalScrollbar(new Rect(left+btnsize,top+btnsize/4,Screen.width/4,btnsize/2), mSettings.mSensitivity, 0, 1, 8);
        top+=btnsize;
 
        GUI.Label(new Rect(left,top,Screen.width-btnsize,cw+10),"Verbosity");
        top+=cw+10;
        GUI.Box(new Rect(left,top,btnsize,btnsize),mOptionalInfoIcon,string.Empty);
-       mSettings.mCurPosInfoLevel = (int)GUI.HorizontalScrollbar(new Rect(left+btnsize,top+btnsize/4,Screen.width/4,btnsize/2), (float)mSettings.mCurPosInfoLevel, 0, 0, 4);
+       mSettings.mCurPosInfoLevel = (int)GUI.HorizontalScrollbar(new Rect(left+btnsize,top+btnsize/4,Screen.width/4,btnsize/2), mSettings.mCurPosInfoLevel, 0, 0, 4);
        top+=btnsize;
 
        GUI.Label(new Rect(left,top,Screen.width-btnsize,cw+10),"Simulation speed");
        top+=cw+10;
        GUI.Box(new Rect(left,top,btnsize,btnsize),mSpeedIcon,string.Empty);
-       mSettings.mSimSpeed = (int)GUI.HorizontalScrollbar(new Rect(left+btnsize,top+btnsize/4,Screen.width/4,btnsize/2), (float)mSettings.mSimSpeed, 0, 1, 30);
+       mSettings.mSimSpeed = (int)GUI.HorizontalScrollbar(new Rect(left+btnsize,top+btnsize/4,Screen.width/4,btnsize/2), mSettings.mSimSpeed, 0, 1, 30);
        top+=btnsize;
        GUI.Label(new Rect(left,top,Screen.width-btnsize,cw+10),"Loop mode");
        top+=cw+10;
@@ -2542,7 +2542,7 @@ private void DeleteSelectedFile(int iFile) {
         mMessages = null;
         mMachines.Clear();
 
-        object[] allobjects = (object[])GameObject.FindObjectsOfType(typeof(GameObject));
+        object[] allobjects = GameObject.FindObjectsOfType(typeof(GameObject));
         int counter = 0;
         int counter1 = 0;
         foreach(GameObject obj in allobjects) {
@@ -2569,7 +2569,7 @@ private void DeleteSelectedFile(int iFile) {
 
 
   private void UpdateNodeChildren(){
-    object[] allobjects = (object[])GameObject.FindObjectsOfType(typeof(GameObject));
+    object[] allobjects = GameObject.FindObjectsOfType(typeof(GameObject));
     foreach(GameObject obj in allobjects) {
        KineNode   kinenode = (KineNode)obj.GetComponent("KineNode");
        if(kinenode!=null) {
@@ -2593,7 +2593,7 @@ private void DeleteSelectedFile(int iFile) {
     }
 
     //needed to know where to put shapes! it is possible to optimize it by keeping the list of all shapes
-    object[] allobjects = (object[])GameObject.FindObjectsOfType(typeof(GameObject));
+    object[] allobjects = GameObject.FindObjectsOfType(typeof(GameObject));
     foreach(GameObject obj in allobjects) {
        Shape   shape = (Shape)obj.GetComponent("Shape");
        if(shape!=null) {
