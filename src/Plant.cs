@@ -111,7 +111,7 @@ public partial class Plant:MonoBehaviour {
     int n=4;
     if (counter + n <= bytes.Length) {
       result = BitConverter.ToInt32(bytes, counter);
-      counter += 4;
+      counter += n;
       return true;
     }
     return false;
@@ -125,7 +125,7 @@ public partial class Plant:MonoBehaviour {
     int n=4;
     if (counter + n <= bytes.Length) {
       result = BitConverter.ToSingle(bytes, counter);
-      counter += 4;
+      counter += n;
       return true;
     }
     return false;
@@ -340,7 +340,6 @@ public partial class Plant:MonoBehaviour {
     int    num_mesh_triangles=0;
     int    num_triangles=0;
 
-    char[] header_info = new char[256];
     float[] v1x = new float[3];
     float[] v1y= new float[3];
     float[] v1z= new float[3];
@@ -349,7 +348,6 @@ public partial class Plant:MonoBehaviour {
 
     int num_bytes = bytes.Length;
 
-    header_info[80] = '\0';
     int counter=0;
     int skip=0;
     while (skip < 80 && skip < num_bytes) {
@@ -426,13 +424,12 @@ public partial class Plant:MonoBehaviour {
   }
 
   private void PrepareKineNode(ref KineNode node, string nodetype, Vector3 pos, Vector3 xyz,float qstart,Vector3 dir,float scalefactor) {
-    Vector3 Ptrans = new Vector3(pos.x,pos.y,pos.z);
     Vector3 scale = new Vector3(1,1,1);
     Quaternion Q = ZYXToQuat(xyz.z,xyz.y,xyz.x);
 
     node.mNodeType=nodetype;
-    node.mTstart=Matrix4x4.TRS(Ptrans, Q, scale);
-    node.mDir = new Vector3(dir.x,dir.y,dir.z);
+    node.mTstart=Matrix4x4.TRS(pos, Q, scale);
+    node.mDir = dir;
     node.mScaleFactor=scalefactor;
     node.mQstart=qstart;
     node.mInitialized = true;
@@ -441,9 +438,6 @@ public partial class Plant:MonoBehaviour {
   private void PrepareKineNodeMdh(ref KineNode node, string nodetype, Vector3 pos, Vector3 xyz,
                                       float A,float Alpha,float D,float Theta,float convFactor,float convOffset) {
     LogMsg("PrepareKineNodeMdh convf="+convFactor.ToString()+" convof="+convOffset.ToString(),"");
-    Vector3 Ptrans = new Vector3(pos.x,pos.y,pos.z);
-    Vector3 scale = new Vector3(1,1,1);
-    Quaternion Q = ZYXToQuat(xyz.z,xyz.y,xyz.x);
 
     node.mNodeType=nodetype;
     node.SetMdhParams(A,Alpha,D,Theta);
@@ -1728,7 +1722,6 @@ public partial class Plant:MonoBehaviour {
 
   private void LoadTool(int toolindex,int toolpos) {
      string chain_tool_name = mToolNodes[toolpos].name;
-     string tool_mac = mToolNodes[toolpos].mac;
      if(toolindex>=0){
      if(toolindex==mToolNodes[toolpos].tool_index){
        return;
@@ -1756,7 +1749,7 @@ public partial class Plant:MonoBehaviour {
      for(int i=0;i< numshapes;i++) {
         byte[] bytes = mToolLib[toolindex].shapes[i].mesh_bytes;
         int counter = 0;
-        GameObject shape= ReadShape(bytes,ref counter,link_ptr);
+        ReadShape(bytes,ref counter,link_ptr);
      }
 
   }
@@ -1915,11 +1908,9 @@ public partial class Plant:MonoBehaviour {
       return y;
     }
     float wmax = Screen.width;
-    bool  display_message=false;
     if(mMessages != null) {
       if(mCurMsg >= 0 && mCurMsg < mMessages.Length) {
         wmax = Screen.width/2-x;
-        display_message=true;
       }
     }
     GUI.color = Color.green;
@@ -1944,12 +1935,6 @@ public partial class Plant:MonoBehaviour {
   }
 
   private float DrawOverlay(float y) {
-    bool  display_message=false;
-    if(mMessages != null) {
-      if(mCurMsg >= 0 && mCurMsg < mMessages.Length) {
-        display_message=true;
-      }
-    }
     if (mSimTime == null) {
       return 0;
     } 
@@ -1993,9 +1978,7 @@ String.Format("{0:00}:{1:00}:{2:00}", hours, minutes, seconds);
       GUI.skin.label.fontSize= 30;
 
       y+=10;
-      float start_y=y;
       float start_x= x;
-      float hpad = 10;
       float wpad = 10;
       float w = Screen.width-start_x-wpad;
       GUI.backgroundColor = new Color(0, 0, 0, 0.4f);
@@ -2468,9 +2451,6 @@ private void DeleteSelectedFile(int iFile) {
     x+=btnsize;
 
     if (mSimTime != null) {
-      float progress = 0;
-      progress = (float)mPosIndex/(float)mSimTime.Length;
-
       float gui_slider_thick = 0;
 
       float x1 = 0+gui_slider_thick;
