@@ -276,8 +276,8 @@ public partial class Plant:MonoBehaviour {
       color.z=v;
     }
 
-    float trans=0;
-    if (!ReadFloat(ref bytes, ref counter, ref trans)) {
+    float transparency=0;
+    if (!ReadFloat(ref bytes, ref counter, ref transparency)) {
       LogMsg("ReadShape cannot read transparency","error");
       return null;
     }
@@ -322,10 +322,10 @@ public partial class Plant:MonoBehaviour {
 
     Quaternion rot = new Quaternion(q2,q3,q4,q1);
     Vector3 scale = new Vector3(1,1,1);
-    Vector3 trans1 = new Vector3(p1,p2,p3);
-    shape_c.mT = Matrix4x4.TRS(trans1, rot, scale);
+    Vector3 translation = new Vector3(p1,p2,p3);
+    shape_c.mT = Matrix4x4.TRS(translation, rot, scale);
 
-    if (ReadBinMesh(bytes,ref counter,shape,color,trans)){
+    if (ReadBinMesh(bytes,ref counter,shape,color,transparency)){
       shape_c.mInitialized = true;
       return shape;
     }
@@ -1599,17 +1599,17 @@ public partial class Plant:MonoBehaviour {
       mMessages[i].userinfo=s;
     }
 
-    int num_use = 0;
-    if(!ReadInt(ref bytes,ref counter,ref num_use)) {
+    int num_tool_nodes = 0;
+    if(!ReadInt(ref bytes,ref counter,ref num_tool_nodes)) {
       LogMsg("Can't read message tools_nodes","error");
       return false;
     }
-    LogMsg("tools_nodes "+num_use.ToString(),"");
-    if(!CountFits(bytes,counter,num_use,8)) {
+    LogMsg("tools_nodes "+num_tool_nodes.ToString(),"");
+    if(!CountFits(bytes,counter,num_tool_nodes,8)) {
       return false;
     }
-    mToolNodes = new ToolNode[num_use];
-    for (int i=0;i< num_use;i++) {
+    mToolNodes = new ToolNode[num_tool_nodes];
+    for (int i=0;i< num_tool_nodes;i++) {
       string s1 = string.Empty;
       if(!ReadString(ref bytes,ref counter,ref s1)) {
         LogMsg("Can't read toolnode_mac: "+i.ToString(),"error");
@@ -2458,7 +2458,7 @@ private void DeleteSelectedFile(int iFile) {
       float y1 = y + panel_height + 10;
       Texture2D oldtexture = GUI.skin.box.normal.background;
       GUI.skin.box.normal.background = nonTransparentTexture;
-      int diff = mPosIndex;
+      int oldpos = mPosIndex;
       int horpad=20;
       GUI.skin.horizontalScrollbarThumb.normal.background = mThumbIcon;
       GUI.skin.horizontalScrollbarThumb.hover.background = mThumbIcon;
@@ -2468,7 +2468,7 @@ private void DeleteSelectedFile(int iFile) {
       GUI.skin.horizontalScrollbar.fixedHeight = panel_height/2;
       mPosIndex =
 	(int)GUI.HorizontalScrollbar(new Rect(x1+horpad, y1, x2-2*horpad, panel_height/2), mPosIndex, 1, 0, mSimTime.Length);
-      if(mPosIndex!=diff) {
+      if(mPosIndex!=oldpos) {
         UpdatePos();
       }
 
