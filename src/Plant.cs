@@ -1595,8 +1595,7 @@ public partial class Plant:MonoBehaviour {
       mMessages[i].text=msgtext;
       mMessages[i].note=msgnote;
       mMessages[i].state = 0;
-      string s = string.Empty;
-      mMessages[i].userinfo=s;
+      mMessages[i].userinfo=string.Empty;
     }
 
     int num_tool_nodes = 0;
